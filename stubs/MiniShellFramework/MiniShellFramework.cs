@@ -22,18 +22,15 @@ namespace MiniShellFramework
 {
     public delegate void ContextCommand(ref InvokeCommandInfo invokeCommandInfo, IList<string> fileNames);
 
-    /// <summary>A menu item drawn with a bitmap beside its text.</summary>
+    /// <summary>A menu item drawn with a bitmap beside its text; only the text is shown here.</summary>
     public class BitmapCustomMenuHandler
     {
         public BitmapCustomMenuHandler(string text, Bitmap bitmap)
         {
             Text = text;
-            Bitmap = bitmap;
         }
 
         public string Text { get; private set; }
-
-        public Bitmap Bitmap { get; private set; }
     }
 
     public class MenuItem
