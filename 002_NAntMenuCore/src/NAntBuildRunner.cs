@@ -3,6 +3,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.ExceptionServices;
+using System.Threading;
 
 namespace NAntMenu.Core
 {
@@ -19,6 +21,10 @@ namespace NAntMenu.Core
 		public string TargetName { get; set; }
 
 		public bool ShowPrompt { get; set; }
+
+		public ManualResetEventSlim Started { get; } = new ManualResetEventSlim();
+
+		public Exception StartError { get; set; }
 
         public NAntBuildRunnerArguments(string nantExeFilePath, string buildFilePath, string targetName)
         {
@@ -50,7 +56,13 @@ namespace NAntMenu.Core
             this.nantbuildRunner.WorkerReportsProgress = true;
             this.nantbuildRunner.WorkerSupportsCancellation = true;
             this.nantbuildRunner.DoWork += new DoWorkEventHandler(this.BackgroundWorkerDoWork);
-            this.nantbuildRunner.RunWorkerAsync(new NAntBuildRunnerArguments(this.NAntExeFilePath, this.BuildFilePath, targetName));
+            this.nantbuildRunner.RunWorkerCompleted += (sender, e) => ((BackgroundWorker)sender).Dispose();
+            var arguments = new NAntBuildRunnerArguments(this.NAntExeFilePath, this.BuildFilePath, targetName);
+            this.nantbuildRunner.RunWorkerAsync(arguments);
+            // Waits only until the build tool has started, so that a failed start reaches the caller.
+            arguments.Started.Wait();
+            if (arguments.StartError != null)
+                ExceptionDispatchInfo.Capture(arguments.StartError).Throw();
 		}
 
         private void BackgroundWorkerDoWork(object sender, DoWorkEventArgs e)
@@ -73,10 +85,26 @@ namespace NAntMenu.Core
                 }
             };
 
-            process.Start();
-            // Blocks only the worker thread, never the caller of Run; the worker completes when
-            // the build tool exits.
-            process.WaitForExit();
+            using (process)
+            {
+                try
+                {
+                    process.Start();
+                }
+                catch (Exception exception)
+                {
+                    arguments.StartError = exception;
+                    throw;
+                }
+                finally
+                {
+                    arguments.Started.Set();
+                }
+
+                // Blocks only the worker thread, never the caller of Run; the worker completes when
+                // the build tool exits.
+                process.WaitForExit();
+            }
         }
 
         private static string QuoteArgument(string value)

@@ -220,6 +220,9 @@ namespace NAntMenu.ShellContextMenu
         public void Dispose()
         {
             bitmapMenuIcon.Dispose();
+            bitmapHelpIcon.Dispose();
+            bitmapAboutIcon.Dispose();
+            bitmapShellIcon.Dispose();
         }
 
         #endregion

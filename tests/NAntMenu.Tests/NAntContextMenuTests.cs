@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -44,12 +45,15 @@ namespace NAntMenu.Tests
         [Fact]
         public void TargetRunsBundledNAntInBuildFileFolder()
         {
+            var handler = new NAntContextMenu();
+            handler.QueryContextMenu(new[] { buildFile });
+            // A failed start of the bundled NAnt reaches the shell, not only the worker.
+            Assert.Throws<Win32Exception>(() => handler.InvokeCommand(2));
+
             string nant = Path.Combine(ApplicationPath, "nant-0.91-alpha2", "bin", "NAnt.exe");
             Script.Write(nant, Path.Combine(folder, "nant"));
             try
             {
-                var handler = new NAntContextMenu();
-                handler.QueryContextMenu(new[] { buildFile });
                 handler.InvokeCommand(2);
                 Assert.Equal(new[] { folder, "-buildfile:" + buildFile, "clean", "-logger:NAntMenu.Logger.BuildOutputLogger" }, Script.Record(Path.Combine(folder, "nant")));
             }
