@@ -36,7 +36,7 @@ namespace NAntMenu.Core
 
     public class NAntBuildRunner
     {
-        private BackgroundWorker nantbuildRunner;
+        private BackgroundWorker backgroundWorker;
 
         private string NAntExeFilePath { get; set; }
 
@@ -52,13 +52,13 @@ namespace NAntMenu.Core
 		{
             // A new worker is created on every call, so overlapping runs each start their own
             // process and the field keeps only the latest.
-            this.nantbuildRunner = new BackgroundWorker();
-            this.nantbuildRunner.WorkerReportsProgress = true;
-            this.nantbuildRunner.WorkerSupportsCancellation = true;
-            this.nantbuildRunner.DoWork += new DoWorkEventHandler(this.BackgroundWorkerDoWork);
-            this.nantbuildRunner.RunWorkerCompleted += (sender, e) => ((BackgroundWorker)sender).Dispose();
+            this.backgroundWorker = new BackgroundWorker();
+            this.backgroundWorker.WorkerReportsProgress = true;
+            this.backgroundWorker.WorkerSupportsCancellation = true;
+            this.backgroundWorker.DoWork += new DoWorkEventHandler(this.BackgroundWorkerDoWork);
+            this.backgroundWorker.RunWorkerCompleted += (sender, e) => ((BackgroundWorker)sender).Dispose();
             var arguments = new NAntBuildRunnerArguments(this.NAntExeFilePath, this.BuildFilePath, targetName);
-            this.nantbuildRunner.RunWorkerAsync(arguments);
+            this.backgroundWorker.RunWorkerAsync(arguments);
             // Waits only until the build tool has started, so that a failed start reaches the caller.
             arguments.Started.Wait();
             if (arguments.StartError != null)

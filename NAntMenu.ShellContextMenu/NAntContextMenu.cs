@@ -51,8 +51,8 @@ namespace NAntMenu.ShellContextMenu
 
         public NAntContextMenu()
         {
-            string coreAssemblyLocation = Assembly.GetExecutingAssembly().Location;
-            ApplicationPath = Path.GetDirectoryName(coreAssemblyLocation);
+            string assemblyLocation = Assembly.GetExecutingAssembly().Location;
+            ApplicationPath = Path.GetDirectoryName(assemblyLocation);
 
             // The outer Icon picks the 16x16 image from the multi-size embedded resource, which is
             // the menu bitmap size.
