@@ -115,11 +115,6 @@ namespace NAntMenu.Logger {
         public virtual void BuildFinished(object sender, BuildEventArgs e) {
             // retrieve exception that caused build to fail
             Exception buildException = e.Exception;
-            int indentationLength = 0;
-
-            if (e.Project != null) {
-                indentationLength = e.Project.IndentationLevel * e.Project.IndentationSize;
-            }
 
             // Needs a matching BuildStarted, because Pop on an empty Stack throws
             // InvalidOperationException.
@@ -160,14 +155,10 @@ namespace NAntMenu.Logger {
                             }
 
                             Exception currentException = buildException.InnerException;
-                            int nestingLevel = indentationLength;
-                            int nestedIndentationSize = 4;
                             
                             // Stops at the first inner exception whose message is null or empty,
                             // even when deeper ones carry a message.
                             while (currentException != null && !StringUtils.IsNullOrEmpty(currentException.Message)) {
-                                nestingLevel += nestedIndentationSize;
-
                                 Error(currentException.Message);
                                 currentException = currentException.InnerException;
                             }
@@ -210,11 +201,6 @@ namespace NAntMenu.Logger {
         /// Prints the name of the target.
         /// </summary>
         public virtual void TargetStarted(object sender, BuildEventArgs e) {
-            if (e.Project != null) {
-                int indentationLevel = e.Project.IndentationLevel;
-                int indentationSize = e.Project.IndentationSize;
-            }
-
             if (e.Target != null) {
                 if (Info != null) {
                     // indicate start of target
